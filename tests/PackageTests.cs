@@ -102,7 +102,7 @@ public class ServerTests : IDisposable {
   public void CancelKeepsThePartForTheNextTry() {
     var stop = new CancellationTokenSource();
     Assert.Throws<OperationCanceledException>(() => Package.Download(release, folder, v => stop.Cancel(), stop.Token));
-    Assert.Single(Directory.GetFiles(folder, "*.part"));
+    Assert.True(new FileInfo(Directory.GetFiles(folder, "*.part").Single()).Length < data.Length);
     Assert.True(Package.Verify(Download(CancellationToken.None), release));
   }
   [Fact]
