@@ -25,8 +25,7 @@ public class StubServer {
       string host=Head(s)[0].Split(' ')[1].Split(':')[0];
       Send(s,"200 Connection established","");
       SslStream tls=new SslStream(s); tls.AuthenticateAsServer(cert,false,SslProtocols.Tls12,false);
-      Answer(tls,host,Head(tls));
-      tls.Close();
+      while(true) Answer(tls,host,Head(tls));
     } catch(Exception) {}
   }
   void Answer(Stream s, string host, string[] head) {
@@ -40,7 +39,7 @@ public class StubServer {
     using(FileStream f=File.OpenRead(file)) { f.Position=from; f.CopyTo(s); }
   }
   static void Send(Stream s, string status, string headers) {
-    byte[] b=Encoding.ASCII.GetBytes("HTTP/1.1 "+status+"\r\n"+headers+(headers==""?"":"Connection: close\r\n")+"\r\n"); s.Write(b,0,b.Length);
+    byte[] b=Encoding.ASCII.GetBytes("HTTP/1.1 "+status+"\r\n"+headers+"\r\n"); s.Write(b,0,b.Length);
   }
   static string[] Head(Stream s) {
     var t=new StringBuilder(); int b;

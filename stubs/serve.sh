@@ -6,7 +6,7 @@
 set -eu
 cd "$(dirname "$0")"; mkdir -p out
 if [ ! -f out/cert.p12 ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout out/key.pem -out out/cert.pem -subj "/CN=vendor.example" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -keyout out/key.pem -out out/cert.pem -subj "/CN=vendor.example/O=stand-in $(openssl rand -hex 4)" \
     -addext "subjectAltName=DNS:vendor.example,DNS:downloads.vendor.example" -addext "basicConstraints=critical,CA:TRUE"
   openssl pkcs12 -export -legacy -in out/cert.pem -inkey out/key.pem -out out/cert.p12 -passout pass:
   cert-sync --user out/cert.pem
