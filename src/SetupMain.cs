@@ -131,8 +131,8 @@ public class SetupWindow : Form {
       status.Text="최신 버전 확인 중…";
       ReleaseInfo release=await Task.Run(delegate(){ return Package.Latest(); });
       stopping.Token.ThrowIfCancellationRequested();
-      // Releases older than 0.4.3 are refused.
-      if(new Version(release.version) < new Version("0.4.3")) throw new IOException("새 설치 패키지를 준비 중입니다. 잠시 후 다시 시도하세요.");
+      // Releases older than this build are refused.
+      if(new Version(release.version) < new Version(BuildVersion.Value)) throw new IOException("새 설치 패키지를 준비 중입니다. 잠시 후 다시 시도하세요.");
       status.Text=release.version+" · "+(release.size/1000000)+"MB 다운로드 중…";
       // Progress<int> is created on the UI thread, so reports from the worker are marshalled back
       // to it.
