@@ -136,8 +136,8 @@ public class SetupWindow : Form {
       status.Text=release.version+" · "+(release.size/1000000)+"MB 다운로드 중…";
       // Progress<int> is created on the UI thread, so reports from the worker are marshalled back
       // to it.
-      var progress=new Progress<int>(this.Progress);
-      string installer=await Task.Run(delegate(){ return Package.Download(release,Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"sendCAM","Downloads"),new Action<int>(delegate(int v){((IProgress<int>)progress).Report(v);}),stopping.Token); });
+      IProgress<int> progress=new Progress<int>(this.Progress);
+      string installer=await Task.Run(delegate(){ return Package.Download(release,Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"sendCAM","Downloads"),progress.Report,stopping.Token); });
       stopping.Token.ThrowIfCancellationRequested();
       status.Text="파일 검증 완료";
       // This is cleared before the dialog so that Close and the close button work normally from
