@@ -156,5 +156,5 @@ public class SetupWindow : Form {
   /// <summary>
   /// This forces TLS 1.2, since .NET Framework 4.5 defaults to older protocols.
   /// </summary>
-  [STAThread] public static void Main(){ System.Net.ServicePointManager.SecurityProtocol=System.Net.SecurityProtocolType.Tls12; Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new SetupWindow()); }
+  [STAThread] public static void Main(){ ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12; Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new SetupWindow()); }
 }
